@@ -368,7 +368,7 @@ namespace eIDConfig
         	{
 			ProcessStartInfo psi = new ProcessStartInfo();
 			psi.FileName = "yelp";
-			psi.Arguments = "file://" + "/usr/share/gnome/help/eIDconfig-belgium/C" + Path.DirectorySeparatorChar + "eIDconfig-belgium.xml";
+			psi.Arguments = "ghelp:" + "/usr/share/gnome/help/eIDconfig-belgium/C" + System.IO.Path.DirectorySeparatorChar + "eIDconfig-belgium.xml";
 			// With no section, the help file opens at its start; otherwise the section is appended
 			// after "?".
 			if (helpURI != string.Empty) {

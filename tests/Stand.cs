@@ -1,0 +1,72 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+
+// Starts the stand-ins the tests run against: pcscd with the virtual reader, virtual cards, the
+// built and the installed program.
+static class Stand
+{
+    public const string EidAtr = "3B981340 0AA503010101AD1311";
+    public const string OtherAtr = "3B8F8001804F0CA000000306030001000000006A";
+
+    public static readonly string Repo = FindRepo ();
+    public static readonly string Exe = Path.Combine (AppDomain.CurrentDomain.BaseDirectory, "eidconfig-belgium.exe");
+
+    static string FindRepo ()
+    {
+        string dir = AppDomain.CurrentDomain.BaseDirectory;
+        while (!Directory.Exists (Path.Combine (dir, "stubs")))
+            dir = Path.GetDirectoryName (dir);
+        return dir;
+    }
+
+    public static Process Start (string file, string args, params string[] environment)
+    {
+        var info = new ProcessStartInfo (file, args) {
+            UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (string variable in environment)
+            info.EnvironmentVariables[variable.Split ('=')[0]] = variable.Substring (variable.IndexOf ('=') + 1);
+        return Process.Start (info);
+    }
+
+    // Runs a command to its end; gives its exit code and its standard output.
+    public static int Run (string file, string args, out string output, params string[] environment)
+    {
+        Process p = Start (file, args, environment);
+        output = p.StandardOutput.ReadToEnd () + p.StandardError.ReadToEnd ();
+        p.WaitForExit ();
+        return p.ExitCode;
+    }
+
+    public static void StartPcscd ()
+    {
+        string ignored;
+        if (Run ("pgrep", "-x pcscd", out ignored) != 0)
+            Run ("pcscd", "", out ignored);
+        Thread.Sleep (1500);
+    }
+
+    public static void StopPcscd ()
+    {
+        string ignored;
+        Run ("pkill", "-x pcscd", out ignored);
+        while (Run ("pgrep", "-x pcscd", out ignored) == 0)
+            Thread.Sleep (100);
+    }
+
+    // Inserts a virtual card into "Virtual PCD 00 00"; killing the process removes it.
+    public static Process InsertCard (string atr)
+    {
+        Process card = Start ("python3", Path.Combine (Repo, "stubs", "vcard.py") + " " + atr.Replace (" ", ""));
+        Thread.Sleep (1500);
+        return card;
+    }
+
+    public static void Remove (Process card)
+    {
+        card.Kill ();
+        card.WaitForExit ();
+        Thread.Sleep (1500);
+    }
+}
