@@ -2,7 +2,7 @@ using System.Threading;
 using eIDConfig.PCSCLite;
 using Xunit;
 
-[Collection ("pcscd")]
+[Collection ("stand-ins")]
 public class CardReaderTests
 {
     [Fact]

@@ -1,7 +1,13 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
+using Xunit;
+
+// Tests that share pcscd, the libbeid stand-in or GTK run one at a time.
+[CollectionDefinition ("stand-ins")]
+public class StandInsCollection { }
 
 // Starts the stand-ins the tests run against: pcscd with the virtual reader, virtual cards, the
 // built and the installed program.
@@ -19,6 +25,44 @@ static class Stand
         while (!Directory.Exists (Path.Combine (dir, "stubs")))
             dir = Path.GetDirectoryName (dir);
         return dir;
+    }
+
+    // A copy of the sample card folder of stubs/, for BEID_CARD_DIR.
+    public static string CopyOfSampleCard ()
+    {
+        string folder = Path.Combine (Path.GetTempPath (), "eidconfig-card-" + Guid.NewGuid ().ToString ("N"));
+        Directory.CreateDirectory (folder);
+        foreach (string file in Directory.GetFiles (Path.Combine (Repo, "stubs", "card")))
+            File.Copy (file, Path.Combine (folder, Path.GetFileName (file)));
+        return folder;
+    }
+
+    static bool gtkStarted;
+
+    public static void StartGtk ()
+    {
+        if (!gtkStarted)
+            Gtk.Application.Init ();
+        gtkStarted = true;
+    }
+
+    // Runs the GTK main loop until the condition holds or 15 s have passed.
+    public static void RunUntil (Func<bool> condition)
+    {
+        DateTime end = DateTime.Now.AddSeconds (15);
+        GLib.Timeout.Add (100, () => {
+            if (!condition () && DateTime.Now < end)
+                return true;
+            Gtk.Application.Quit ();
+            return false;
+        });
+        Gtk.Application.Run ();
+    }
+
+    // A private field of the program's classes (its widgets).
+    public static T Field<T> (object owner, string name)
+    {
+        return (T) owner.GetType ().GetField (name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue (owner);
     }
 
     public static Process Start (string file, string args, params string[] environment)
