@@ -5,7 +5,7 @@
 # both D-Bus buses (two dbus-run-sessions), and Xvfb when there is no display.
 # Usage: stubs/run-here.sh [program arguments]
 cd "$(dirname "$0")/.." || exit 1
-pgrep -x pcscd >/dev/null || pcscd
+pgrep -x pcscd >/dev/null || { pcscd; sleep 1; }
 . stubs/softhsm-token.sh "${EIDCONFIG_STATE:-/tmp/eidconfig-here}"
 python3 stubs/vcard.py "3B 98 13 40 0A A5 03 01 01 01 AD 13 11" & card=$!
 trap 'kill $card' EXIT
