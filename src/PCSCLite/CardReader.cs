@@ -158,7 +158,6 @@ namespace eIDConfig.PCSCLite
 				}
 				if (changed) {
 					states = null;
-					ListReaders ();
 					if (statusChangedEvent != null) {
 						statusChangedEvent ();
 					}
