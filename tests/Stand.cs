@@ -13,7 +13,7 @@ public class StandInsCollection { }
 // built and the installed program.
 static class Stand
 {
-    public const string EidAtr = "3B981340 0AA503010101AD1311";
+    public const string EidAtr = "3B9813400AA503010101AD1311";
     public const string OtherAtr = "3B8F8001804F0CA000000306030001000000006A";
 
     public static readonly string Repo = FindRepo ();

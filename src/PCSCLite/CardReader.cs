@@ -138,9 +138,7 @@ namespace eIDConfig.PCSCLite
 					states = NewStates (names.ToArray ());
 					SCardGetStatusChange (_monitorContext, 0, states, (ulong) states.Length);
 				}
-				ulong[] seen = new ulong[states.Length];
 				for (int i = 0; i < states.Length; i++) {
-					seen[i] = states[i].dwEventState & (SCARD_STATE_EMPTY | SCARD_STATE_PRESENT);
 					states[i].dwCurrentState = states[i].dwEventState;
 				}
 				long rv = SCardGetStatusChange (_monitorContext, INFINITE, states, (ulong) states.Length);
@@ -154,7 +152,7 @@ namespace eIDConfig.PCSCLite
 				}
 				bool changed = states[states.Length - 1].dwEventState >> 16 != states[states.Length - 1].dwCurrentState >> 16;
 				for (int i = 0; i < states.Length - 1; i++) {
-					changed |= (states[i].dwEventState & (SCARD_STATE_EMPTY | SCARD_STATE_PRESENT)) != seen[i];
+					changed |= ((states[i].dwEventState ^ states[i].dwCurrentState) & (SCARD_STATE_EMPTY | SCARD_STATE_PRESENT)) != 0;
 				}
 				if (changed) {
 					states = null;
