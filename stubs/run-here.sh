@@ -7,8 +7,13 @@
 cd "$(dirname "$0")/.." || exit 1
 pgrep -x pcscd >/dev/null || { pcscd; sleep 1; }
 . stubs/softhsm-token.sh "${EIDCONFIG_STATE:-/tmp/eidconfig-here}"
+# Waits until pcscd shows reader 0 with (Yes) or without (No) a card: a card that the window's first
+# reading and the card monitor see at different moments raises no event.
+reader() { for _ in {1..50}; do opensc-tool -l 2>/dev/null | grep -q "^0 *$1" && break; sleep 0.2; done; }
+reader No # until the card of a last start is out
 python3 stubs/vcard.py "3B 98 13 40 0A A5 03 01 01 01 AD 13 11" & card=$!
 trap 'kill $card' EXIT
+reader Yes
 export BEID_CARD_DIR=$PWD/stubs/card LD_LIBRARY_PATH=$PWD/stubs/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}
 # The outer session bus serves as the system bus: dbus-sharp shares one connection between two
 # buses of the same address, and its GLib main loop then hangs.
