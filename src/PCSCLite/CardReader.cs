@@ -76,7 +76,7 @@ namespace eIDConfig.PCSCLite
 			} catch (DllNotFoundException ex) {
 				throw new CardReaderException ("libpcsclite is not installed: " + ex.Message);
 			}
-			ListReaders ();
+			_readers = ListReaders (_context);
 		}
 
 		public int NumCardReaders {
@@ -85,7 +85,7 @@ namespace eIDConfig.PCSCLite
 
 		public bool ReadersPresent ()
 		{
-			ListReaders ();
+			_readers = ListReaders (_context);
 			return NumCardReaders > 0;
 		}
 
@@ -132,8 +132,7 @@ namespace eIDConfig.PCSCLite
 			SCARD_READERSTATE[] states = null;
 			while (_monitoring) {
 				if (states == null) {
-					ListReaders ();
-					List<string> names = new List<string> (_readers);
+					List<string> names = new List<string> (ListReaders (_monitorContext));
 					names.Add (PNP_NOTIFICATION);
 					states = NewStates (names.ToArray ());
 					SCardGetStatusChange (_monitorContext, 0, states, (ulong) states.Length);
@@ -163,19 +162,17 @@ namespace eIDConfig.PCSCLite
 			}
 		}
 
-		private void ListReaders ()
+		private static string[] ListReaders (IntPtr context)
 		{
 			ulong length = 0;
-			if (_context == IntPtr.Zero || SCardListReaders (_context, IntPtr.Zero, null, ref length) != SCARD_S_SUCCESS) {
-				_readers = new string[0];
-				return;
+			if (context == IntPtr.Zero || SCardListReaders (context, IntPtr.Zero, null, ref length) != SCARD_S_SUCCESS) {
+				return new string[0];
 			}
 			byte[] buffer = new byte[length];
-			if (SCardListReaders (_context, IntPtr.Zero, buffer, ref length) != SCARD_S_SUCCESS) {
-				_readers = new string[0];
-				return;
+			if (SCardListReaders (context, IntPtr.Zero, buffer, ref length) != SCARD_S_SUCCESS) {
+				return new string[0];
 			}
-			_readers = Encoding.UTF8.GetString (buffer, 0, (int) length).Split (new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
+			return Encoding.UTF8.GetString (buffer, 0, (int) length).Split (new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
 		}
 
 		private static SCARD_READERSTATE[] NewStates (string[] readers)
