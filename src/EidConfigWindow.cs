@@ -319,9 +319,9 @@ namespace eIDConfig
 			ActivateBusyCursor ();
 			RedrawWindow ();
 			
-			// Run eid script for changing PIN
+			// Run eid script for changing PIN; the PINs go on its standard input, out of the process list
 			ArrayList lines;
-			int exitStatus = RunEidScript ("-p " + entOldPin.Text + " -n " + entNewPin.Text, out lines);
+			int exitStatus = RunEidScript ("-p", out lines, entOldPin.Text + "\n" + entNewPin.Text + "\n");
 			// Clear PIN entries
 			entOldPin.Text = string.Empty;
 			entNewPin.Text = string.Empty;
@@ -767,8 +767,8 @@ namespace eIDConfig
 		
 		private void On_CardReaderStatus_Changed ()
 		{
-			// Refresh cardreader and card status
-			RefreshCardAndReaderStatus ();
+			// Raised on the card reader's checking thread: refresh cardreader and card status on the GTK thread
+			Application.Invoke (delegate { RefreshCardAndReaderStatus (); });
 		}
 		
 		// ==========================
@@ -1019,13 +1019,11 @@ namespace eIDConfig
 			this.GdkWindow.Cursor = new Gdk.Cursor (Gdk.CursorType.LeftPtr);
 		}
 		
-		private int RunEidScript (string args, out ArrayList outputLines)
+		private int RunEidScript (string args, out ArrayList outputLines, string input = "")
 		{
 			string command = EID_SCRIPT;
-			// Masks exactly four characters after "-p " and "-n ", which covers the whole PIN
-			// because AllPinEntriesFilledIn only accepts REQUIRED_PIN_LENGTH (4) digits. Example:
-			// "-p 1234 -n 5678" is logged as "-p xxxx -n xxxx". Longer PINs would leak their tail
-			// into the log.
+			// The PINs go to the script as input, not in args. Any "-p " or "-n " in args is still
+			// logged with the four characters after it masked, e.g. "-p 1234" as "-p xxxx".
 			string safeArgs = Regex.Replace (args, "-p ....", "-p xxxx");
 			safeArgs = Regex.Replace (safeArgs, "-n ....", "-n xxxx");
 			Debug.LogDebugInfo ("EidConfigWindow.RunEidScript(): Executing " + command + " " + safeArgs);
@@ -1036,12 +1034,15 @@ namespace eIDConfig
 			psi.UseShellExecute = false;
 			psi.CreateNoWindow = true;
 			psi.RedirectStandardOutput = true;
+			psi.RedirectStandardInput = true;
 			// Stays -1 when the process cannot be started, so callers treat a launch failure like
 			// a non-zero script exit.
 			int exitStatus = -1;
 			outputLines = new ArrayList ();
 			try {
 				Process p = Process.Start (psi);
+				p.StandardInput.Write (input);
+				p.StandardInput.Close ();
 				StreamReader sr1 = p.StandardOutput;
 				// Polls with a zero timeout and pumps GTK events between sleeps so the window
 				// keeps repainting while the script runs.

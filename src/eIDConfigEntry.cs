@@ -100,11 +100,10 @@ namespace eIDConfig {
             }
 
             // Any argument other than --debug, --version or help leaves text here, so the script
-            // runs and the process exits before the window opens; --debug alone contributes
-            // nothing and still opens the window.
+            // runs and the process exits with its exit code before the window opens; --debug
+            // alone contributes nothing and still opens the window.
             if (myArgs.Length > 0) {
-                RunEidScript(myArgs);
-                Environment.Exit(0);
+                Environment.Exit(RunEidScript(myArgs));
             };
         }
 
@@ -126,7 +125,7 @@ namespace eIDConfig {
             try {
                 Process cmd = Process.Start(startInfo);
                 cmd.WaitForExit();				
-                // Stays -1 when the start fails; Main ignores this value either way.
+                // Stays -1 when the start fails, so the process then exits with a failure.
                 returnValue = cmd.ExitCode;
             } catch(Exception e) {
                 Debug.LogDebugInfo("Main.RunEidScript(): Command: " + file + " " + debugArgs + " failed: " + e.Message);

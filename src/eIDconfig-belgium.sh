@@ -5,6 +5,8 @@
 #   -e|-d <application> [-f <profile name>]   enable or disable eID for an application
 #   -s                                        one "<Application>: enabled|disabled|partial" line each
 #   -p <old PIN> -n <new PIN>                 change the PIN
+#   -p                                        change the PIN; the old and the new PIN come on
+#                                             standard input, one a line
 # EIDCONFIG_PKCS11_MODULE names the card's PKCS#11 module.
 
 MODULE=${EIDCONFIG_PKCS11_MODULE:-/usr/lib/libbeidpkcs11.so}
@@ -86,9 +88,12 @@ case "$1" in
 -s)
 	for application in $APPLICATIONS; do status $application; done ;;
 -p)
-	[ "$3" = -n ] || exit 2
-	pkcs11-tool --module "$MODULE" --change-pin --pin "$2" --new-pin "$4" >/dev/null ;;
+	if [ $# = 1 ]; then read -r OLD_PIN && read -r NEW_PIN || exit 2
+	else [ "$3" = -n ] || exit 2; OLD_PIN=$2 NEW_PIN=$4; fi
+	# pkcs11-tool reads the PINs from the environment, so that no process list shows them.
+	export OLD_PIN NEW_PIN
+	pkcs11-tool --module "$MODULE" --change-pin --pin env:OLD_PIN --new-pin env:NEW_PIN >/dev/null ;;
 *)
-	echo "Usage: $0 -e|-d <application> [-f <profile name>] | -s | -p <old PIN> -n <new PIN>" >&2
+	echo "Usage: $0 -e|-d <application> [-f <profile name>] | -s | -p [<old PIN> -n <new PIN>]" >&2
 	exit 2 ;;
 esac
