@@ -260,15 +260,15 @@ namespace eIDConfig
             // Add close button
 			md.AddButton (Gtk.Stock.Close, (int) Gtk.ResponseType.Close);
             // Set close button as default and render the dialog
-            md.DefaultResponse = (Gtk.ResponseType) (int) ResponseType.Close; // this is why the button stock label is important
+            md.DefaultResponse = ResponseType.Close; // this is why the button stock label is important
             ResponseType theResponse;
             bool destroyDialog = false;
             // Help keeps the dialog open: the loop runs the dialog again after launching help.
             // Every other response, including closing the window, destroys it.
             do {
                 theResponse = (Gtk.ResponseType) md.Run ();
-                switch ((int) theResponse) {
-                case (int) Gtk.ResponseType.Help:
+                switch (theResponse) {
+                case Gtk.ResponseType.Help:
                     // Show help
                     DoHelp (helpURI); 
                     break;
@@ -757,10 +757,9 @@ namespace eIDConfig
       	private void SetCloseButtonToClose ()
         {
 			_changePinModeOn = false;
-            // The stock id is turned into its label text, so the button shows the stock Close
-            // label with its mnemonic.
-            Gtk.Label Label = new Gtk.Label(Gtk.Stock.Close);
-			btnClose.Label = Label.Text;
+            // The button uses stock items (see the Glade file), so the stock id shows the stock
+            // Close label with its mnemonic.
+			btnClose.Label = Gtk.Stock.Close;
 			btnClose.UseUnderline = true;
 			btnClose.Image = new Gtk.Image(Gtk.Stock.Close, Gtk.IconSize.Button);
         }
@@ -871,13 +870,12 @@ namespace eIDConfig
 		private void On_EidApplication_ButtonPressed (object obj, ButtonPressEventArgs args)
 		{
 			// Mouse left click
-			if (args.Event.Button == (uint) 1) {
+			if (args.Event.Button == 1) {
 				// Only handle this keypress event if 'eID enabling changes' are allowed
 				lock (_enableEidApplicationToggleAllowedLock) {
 					if (_enableEidApplicationToggleAllowed == true) {
 						// Give UI focus ot the associated control, so that the keypress is not 'intercepted' by the check box
-						Gtk.CheckButton checkButtonObject = ((CheckButton) obj);
-						checkButtonObject.GrabFocus ();
+						((CheckButton) obj).GrabFocus ();
 					}
 				}
 				// Handle this button press event
@@ -1107,7 +1105,7 @@ namespace eIDConfig
 		private void On_ntbEidConfig_SwitchPage (object obj, SwitchPageArgs args)
 		{
 			// Offer changing the PIN when switching to the Change PIN tab with an eID card present and all PIN entries filled in
-			if ((int) args.PageNum == NOTEBOOK_PAGE_CHANGEPIN && _cardEidPresent && AllPinEntriesFilledIn ()) {
+			if (args.PageNum == NOTEBOOK_PAGE_CHANGEPIN && _cardEidPresent && AllPinEntriesFilledIn ()) {
 				SetCloseButtonToChange ();
 			}
 			else {
@@ -1118,7 +1116,7 @@ namespace eIDConfig
 		private void On_entAll_Changed (object obj, EventArgs args)
 		{
 			// Handle Change-PIN text input requests
-			if ((int) ntbEidConfig.CurrentPage == NOTEBOOK_PAGE_CHANGEPIN && _cardEidPresent && AllPinEntriesFilledIn ()) {
+			if (ntbEidConfig.CurrentPage == NOTEBOOK_PAGE_CHANGEPIN && _cardEidPresent && AllPinEntriesFilledIn ()) {
 				SetCloseButtonToChange ();
 			}
 			else {
