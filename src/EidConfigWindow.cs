@@ -1097,7 +1097,7 @@ namespace eIDConfig
 			// Any non-zero exit, including -1 for a launch failure, becomes an exception that
 			// ToggleApplication shows to the user.
 			if (exitStatus != 0) {
-				Debug.LogDebugInfo ("EidConfigWindow.ChangeApplicationEidStatus: Command /usr/lib64/eidconfig-belgium/eIDconfig-belgium.sh " + (enable ? "-e" : "-d") + " " + application + " failed!");
+				Debug.LogDebugInfo ("EidConfigWindow.ChangeApplicationEidStatus: Command " + EID_SCRIPT + " " + (enable ? "-e" : "-d") + " " + application + " failed!");
 				throw new EidConfigWindowException (application + " " + (enable ? Catalog.GetString ("could not be activated!") : Catalog.GetString ("could not be deactivated!")));
 			}
 		}

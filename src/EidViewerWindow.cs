@@ -424,8 +424,8 @@ namespace eIDConfig
         private string ParseSubjectName(string subjectName)
         {
             // Turn invalid tags into valid ones
-            subjectName = Regex.Replace(subjectName, "SN=", "S=");
-            subjectName = Regex.Replace(subjectName, @"OID\.2\.5\.4\.5=", "SN=");
+            subjectName = Regex.Replace(subjectName, TAG_SERIALNUMBER + "=", TAG_SURNAME + "=");
+            subjectName = Regex.Replace(subjectName, @"OID\.2\.5\.4\.5=", TAG_SERIALNUMBER + "=");
             return subjectName;
         }
     }
