@@ -37,7 +37,7 @@ namespace eIDConfig.BEID
 		[DllImport("libbeid.so.2")]
 		private static extern BEID_Status BEID_GetID(out BEID_ID_Data IDData, out BEID_Certif_Check CertifCheck);
 		[DllImport("libbeid.so.2")]
-		private static extern BEID_Status BEID_GetAddress(out BEID_Address_Data AddressDate, out BEID_Certif_Check CertifCheck);
+		private static extern BEID_Status BEID_GetAddress(out BEID_Address_Data AddressData, out BEID_Certif_Check CertifCheck);
 		[DllImport("libbeid.so.2")]
 		private static extern BEID_Status BEID_GetPicture(ref BEID_Bytes PictureData, out BEID_Certif_Check CertifCheck);
 		
@@ -71,13 +71,13 @@ namespace eIDConfig.BEID
 		        try
 		        {
 				Debug.LogDebugInfo("EidCard.Initialize(): calling BEID_InitEx()...");
-				int hDlg;
+				int handle;
 				// An empty reader name and the two 1 flags are passed straight to the library. The
 				// handle out-parameter is not kept by this class.
 				BEID_Status returnCode = BEID_InitEx("",
 		                      1,
 		                      1,
-		                      out hDlg,
+		                      out handle,
 		                      BEID_INTERFACE_VERSION,
 		                      BEID_INTERFACE_COMPAT_VERSION);
 				Debug.LogDebugInfo("EidCard.EidCard(): BEID_InitEx() returned " + Enum.GetName(typeof(EidErrorCode), returnCode.general));
@@ -276,8 +276,7 @@ namespace eIDConfig.BEID
 			get {
 		                try
 		                {
-		                        string firstname;
-		                        firstname = UTF8ByteArrayToString(_IDData.firstName1);
+		                        string firstname = UTF8ByteArrayToString(_IDData.firstName1);
 		                        // Splits on single spaces only and keeps the first piece. For
 		                        // example, "Jan Piet" gives "Jan". An empty name gives an empty
 		                        // string.
@@ -987,11 +986,9 @@ namespace eIDConfig.BEID
 		    for (; characters[firstNullPos] != 0; firstNullPos++);
 		    
 		    // Convert UTF8 byte [] to string (removing the null and all subsequent characters)
-		    System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding() ;
 		    // Decodes only the bytes before the terminator. For example, bytes 'A','n',0,'x' give
 		    // "An". A leading zero gives an empty string.
-		    string constructedString = encoding.GetString(characters, 0, firstNullPos);
-		    return constructedString;
+		    return System.Text.Encoding.UTF8.GetString(characters, 0, firstNullPos);
 		}
 		#endregion
 	}
