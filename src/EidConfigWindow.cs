@@ -12,8 +12,7 @@ using System.IO;
 // Handle threads (so that we can wait while keeping the UI alive)
 using System.Threading;
 
-// Reflection (embedded resources)
-
+// Collections (the eID script's output lines)
 using System.Collections;
 
 // Translations

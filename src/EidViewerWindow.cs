@@ -405,8 +405,6 @@ namespace eIDConfig
                 entCertIssuer.Text = ParseSubjectName((string)model.GetValue(iter, TREEMODEL_COL_ISSUER));
                 entCertValidFrom.Text = (string)model.GetValue(iter, TREEMODEL_COL_VALIDFROM);
                 entCertValidUntil.Text = (string)model.GetValue(iter, TREEMODEL_COL_VALIDUNTIL);
-                // Sets the same field as the line above, so it changes nothing.
-                entCertValidUntil.Text = (string)model.GetValue(iter, TREEMODEL_COL_VALIDUNTIL);
                 entCertStatus.Text = (string)model.GetValue(iter, TREEMODEL_COL_STATUS);
                 entCertSerialNumber.Text = FormatSerialNumber((string)model.GetValue(iter, TREEMODEL_COL_SERIALNUMBER));
                 // Key length is estimated from the hex length of the public key string, e.g. 280

@@ -42,7 +42,7 @@ namespace eIDConfig {
             // command-line paths have exited.
             BusG.Init();
             Application.Init(); 
-            EidConfigWindow win = new EidConfigWindow();
+            new EidConfigWindow();
             Application.Run();		
         }
 
