@@ -104,7 +104,7 @@ namespace eIDConfig {
             // alone contributes nothing and still opens the window.
             if (myArgs.Length > 0) {
                 Environment.Exit(RunEidScript(myArgs));
-            };
+            }
         }
 
         static int RunEidScript(string args) {
