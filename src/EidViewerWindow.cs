@@ -360,6 +360,7 @@ namespace eIDConfig
         private void On_Delete(object o, DeleteEventArgs e)
         {
             DoClose();
+            e.RetVal = true;
         }
         
         private string FormatSerialNumber(string serialNumber)

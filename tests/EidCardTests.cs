@@ -102,6 +102,12 @@ public class EidCardTests
         Assert.Equal ("Not validated", Stand.Field<Entry> (viewer, "entCertStatus").Text);
         Assert.Equal ("1024", Stand.Field<Entry> (viewer, "entCertKeyLength").Text);
         Assert.Matches ("^([0-9A-F]{2}:)+[0-9A-F]{2}$", Stand.Field<Entry> (viewer, "entCertSerialNumber").Text);
+
+        // The window's close box only hides the viewer, so Card Details can show it again.
+        viewer.Show ();
+        Assert.True (viewer.ProcessEvent (Gdk.EventHelper.New (Gdk.EventType.Delete)));
+        Assert.False (viewer.Visible);
+        Assert.NotNull (viewer.Child);
         viewer.Destroy ();
     }
 }
